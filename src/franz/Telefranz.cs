@@ -225,7 +225,10 @@ public class Telefranz
                 // ConsumeTaskFor has no await, so it runs synchronously inside this task, which
                 // completes only when the loop ends.
                 consumptionTask = Task.Run(()=> { this.ConsumeTaskFor(topic, cancellationSource.Token);});
-                // if and only if we're starting the task do we resubscribe to the topic;
+            }
+            // the first handler, at the start or after the last was removed, (re)subscribes to the topic;
+            if (externalSubscribers.Count == 0)
+            {
                 topicConsumer.Unsubscribe();
                 topicConsumer.Subscribe(topic);
             }
