@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using Confluent.Kafka;
 using franz;
 using gray_messages.directorial;
@@ -108,5 +109,44 @@ public class BrokerTests : IClassFixture<BrokerFixture>
         Telefranz.Instance.ProduceMessage(new command_output() { command = "two" });
         await second.Task.WaitAsync(patience);
         Assert.Equal(new[] { "one" }, first);
+    }
+
+    [Fact]
+    public async Task SoundOffBringsBackTheConfiguredReport()
+    {
+        var got = new TaskCompletionSource<report>();
+        Telefranz.Instance.addHandler<report>((r) => { if (r.name == BrokerFixture.Name) got.TrySetResult(r); });
+        Telefranz.Instance.ProduceMessage(new sound_off());
+        var mine = await got.Task.WaitAsync(patience);
+        Assert.Equal((Dns.GetHostName(), report.status.Errors), (mine.host, mine.GetStatus()));
+        Assert.Equal(new[] { "uptime" }, mine.capabilites.commands);
+        Assert.Equal(new[] { "disk full" }, mine.errors);
+        Assert.Equal(new[] { "low memory" }, mine.warnings);
+    }
+
+    [Fact]
+    public void ExamplePrintsItsReportAndEndsOnlyOnAStopNamingIt()
+    {
+        var lines = new ConcurrentQueue<string>();
+        var example = Process.Start(new ProcessStartInfo("dotnet", $"run --project {Path.Combine(BrokerFixture.Root, "example")} -- alpha {broker.Address} uptime") { RedirectStandardOutput = true });
+        example.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+        example.BeginOutputReadLine();
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => lines.Any((l) => l.StartsWith("alpha ") && l.EndsWith(" uptime")), patience));
+            Telefranz.Instance.ProduceMessage(new stop() { name = "beta" });
+            // printed by the example only after the stop for beta was on its way to it
+            Telefranz.Instance.ProduceMessage(new report() { name = "marker" });
+            Assert.True(SpinWait.SpinUntil(() => lines.Any((l) => l.StartsWith("marker ")), patience));
+            Assert.False(example.HasExited);
+
+            Telefranz.Instance.ProduceMessage(new stop() { name = "alpha" });
+            Assert.True(example.WaitForExit(patience));
+            Assert.Equal(0, example.ExitCode);
+        }
+        finally
+        {
+            example.Kill(true);
+        }
     }
 }
