@@ -143,6 +143,11 @@ public class BrokerTests : IClassFixture<BrokerFixture>
             Telefranz.Instance.ProduceMessage(new stop() { name = "alpha" });
             Assert.True(example.WaitForExit(patience));
             Assert.Equal(0, example.ExitCode);
+            // the stop was committed before the exit, so a restart as alpha does not read it again;
+            // the stand-in's topics have four partitions
+            using var alpha = new ConsumerBuilder<string, string>(new ConsumerConfig { BootstrapServers = broker.Address, GroupId = "alpha" }).Build();
+            foreach (var committed in alpha.Committed(Enumerable.Range(0, 4).Select((p) => new TopicPartition("gray_messages.global.stop", p)), patience))
+                Assert.Equal(alpha.QueryWatermarkOffsets(committed.TopicPartition, patience).High.Value, Math.Max(0, committed.Offset.Value));
         }
         finally
         {

@@ -72,9 +72,13 @@ public class Telefranz
         });
         addHandler<stop>((m) =>
         {
-            // A stop for another group is ignored; only a matching name ends this process.
+            // A stop for another group is ignored; only a matching name ends this process. Closing the
+            // consumer first commits the stop, so a restart under this name does not read it again.
             if (m.name == handling_group)
+            {
+                Consumptions[typeof(stop).ToString()].topicConsumer.Close();
                 Environment.Exit(0);
+            }
         });
     }
 
@@ -169,14 +173,15 @@ public class Telefranz
             {
                 while (!token.IsCancellationRequested)
                 {
-                    ConsumeResult<string, string> nextMessage = topicConsumer.Consume();
+                    ConsumeResult<string, string> nextMessage = null;
                     
                     try
                     {
+                        nextMessage = topicConsumer.Consume();
                         object? maybeMessage = JsonConvert.DeserializeObject(nextMessage.Message.Value, messageType);
                         if (maybeMessage != null && (maybeMessage as gray_messages.message).type == maybeMessage.GetType().ToString())
                         {
-                            foreach (Action<object> action in externalSubscribers)
+                            foreach (Action<object> action in externalSubscribers.ToArray())
                             {
                                 // A throwing handler skips the remaining handlers for this
                                 // message, but the loop goes on.
@@ -188,6 +193,11 @@ public class Telefranz
                     {
                         var errman = Console.Error;
                         errman.WriteLine($"couldn't deserialize {nextMessage?.Message?.Value} as {messageType}; {jse}");
+                    }
+                    catch (ConsumeException ce)
+                    {
+                        // a consume error is logged and the loop goes on, as the consumer stays usable
+                        Console.Error.WriteLine($"couldn't consume {topic}; {ce.Error.Reason}");
                     }
                     catch (Exception e)
                     {
