@@ -191,8 +191,7 @@ public class Telefranz
                     }
                     catch (JsonSerializationException jse)
                     {
-                        var errman = Console.Error;
-                        errman.WriteLine($"couldn't deserialize {nextMessage?.Message?.Value} as {messageType}; {jse}");
+                        Console.Error.WriteLine($"couldn't deserialize {nextMessage?.Message?.Value} as {messageType}; {jse}");
                     }
                     catch (ConsumeException ce)
                     {
